@@ -274,7 +274,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
                     // The first byte, bLength, counts the whole descriptor including its 2-byte
                     // header. The character count is therefore bLength/2 - 1, so bLength 10 gives
                     // 4 characters.
-                    outStr = Marshal.PtrToStringAuto(ptr, ((*(byte *)strDesc) / 2) - 1);
+                    outStr = Marshal.PtrToStringUni(ptr, ((*(byte *)strDesc) / 2) - 1);
                 }
                 else
                 {

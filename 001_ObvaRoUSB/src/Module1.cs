@@ -1,0 +1,59 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace ObvaRo.USB
+{
+	/// <summary>
+	/// A driver interface GUID as the drivers take it (mscorlib's own _GUID is internal).
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public unsafe struct _GUID
+	{
+		public uint Data1;
+		public ushort Data2;
+		public ushort Data3;
+		public fixed byte Data4[8];
+	}
+
+	/// <summary>
+	/// A USB string descriptor: its length, its type (3) and the UTF-16 text that starts at bString.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
+	public struct __usb_String_Descriptor
+	{
+		public byte bLength;
+		public byte bDescriptorType;
+		public char bString;
+	}
+
+	/// <summary>
+	/// Unmanaged memory and handles for the driver wrappers.
+	/// </summary>
+	public static unsafe class Module1
+	{
+		public static void* @new(uint size)
+		{
+			return Marshal.AllocHGlobal((int)size).ToPointer();
+		}
+
+		public static void delete(void* memory)
+		{
+			Marshal.FreeHGlobal(new IntPtr(memory));
+		}
+
+		public static void* malloc(uint size)
+		{
+			return @new(size);
+		}
+
+		public static void free(void* memory)
+		{
+			delete(memory);
+		}
+
+		public static void CloseHandle(void* handle)
+		{
+			USBStandIn.Close(handle);
+		}
+	}
+}
