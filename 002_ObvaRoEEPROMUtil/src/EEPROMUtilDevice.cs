@@ -419,12 +419,13 @@ namespace ObvaRo.EEPROMUtil
 			}
 		}
 
-		protected void WriteEEPROM(uint loc, byte[] data)
+		protected unsafe void WriteEEPROM(uint loc, byte[] data)
 		{
 			try
 			{
 				endPoint0.WaitOne();
-				driver.VendorRequestOut((byte)VR_AX_EEPROM,(ushort)loc, data, (uint)data.Length);
+				fixed(byte* pData = data)
+					driver.VendorRequestOut((byte)VR_AX_EEPROM,(ushort)loc, pData, (uint)data.Length);
 			}
 			catch(Exception e)
 			{

@@ -1,4 +1,4 @@
-using ObvaRo.USB.USBDevice;
+using static ObvaRo.USB.USBDevice;
 
 namespace ObvaRo.EEPROMUtil.RAM
 {
