@@ -256,7 +256,7 @@ namespace ObvaRo.RRUpdate {
 			for(int i = 0; i < 32; i++) {
 				String uninitName = "Ezusb-" + i;
 				try {
-					ObvaRo.USB.Driver.DWrapperUtil.CheckDevice(uninitName);
+					DriverWrapperI.CheckDevice(uninitName);
 					foundDevs.Add(uninitName);
 				} catch (Exception) {}
 			}
