@@ -75,7 +75,7 @@ namespace ObvaRo.USB
 			return ControlIn(0x80, 0x06, 0x0100, 0, 18);
 		}
 
-		public virtual unsafe System.Array GetConfigDescriptor()
+		public virtual System.Array GetConfigDescriptor()
 		{
 			byte[] header = (byte[])ControlIn(0x80, 0x06, 0x0200, 0, 9);
 			return ControlIn(0x80, 0x06, 0x0200, 0, (uint)(header[2] + header[3] * 256));

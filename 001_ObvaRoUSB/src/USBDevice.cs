@@ -93,38 +93,21 @@ namespace ObvaRo.USB
 		/// </summary>
 		public class IntelHexRecord
 		{
-			private uint length;
-			private ushort address;
-			private byte type;
-			private byte[] data;
-
 			public IntelHexRecord(uint length, ushort address, byte type, byte[] data)
 			{
-				this.length = length;
-				this.address = address;
-				this.type = type;
-				this.data = data;
+				Length = length;
+				Address = address;
+				Type = type;
+				Data = data;
 			}
 
-			public uint Length
-			{
-				get{return length;}
-			}
+			public uint Length { get; }
 
-			public ushort Address
-			{
-				get{return address;}
-			}
+			public ushort Address { get; }
 
-			public byte Type
-			{
-				get{return type;}
-			}
+			public byte Type { get; }
 
-			public byte[] Data
-			{
-				get{return data;}
-			}
+			public byte[] Data { get; }
 		}
 	}
 

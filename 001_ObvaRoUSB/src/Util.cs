@@ -38,28 +38,19 @@ namespace ObvaRo.Util
 
 	public class VersionInfo
 	{
-		private uint major;
-		private uint minor;
-
 		public VersionInfo(uint major, uint minor)
 		{
-			this.major = major;
-			this.minor = minor;
+			Major = major;
+			Minor = minor;
 		}
 
-		public uint Major
-		{
-			get{return major;}
-		}
+		public uint Major { get; }
 
-		public uint Minor
-		{
-			get{return minor;}
-		}
+		public uint Minor { get; }
 
 		public override string ToString()
 		{
-			return major + "." + minor;
+			return Major + "." + Minor;
 		}
 	}
 
@@ -68,30 +59,17 @@ namespace ObvaRo.Util
 	/// </summary>
 	public class DownloadEventArgs : EventArgs
 	{
-		private int progress;
-		private bool success;
-		private Exception reason;
-
 		public DownloadEventArgs(int progress, bool success, Exception reason)
 		{
-			this.progress = progress;
-			this.success = success;
-			this.reason = reason;
+			Progress = progress;
+			Success = success;
+			Reason = reason;
 		}
 
-		public int Progress
-		{
-			get{return progress;}
-		}
+		public int Progress { get; }
 
-		public bool Success
-		{
-			get{return success;}
-		}
+		public bool Success { get; }
 
-		public Exception Reason
-		{
-			get{return reason;}
-		}
+		public Exception Reason { get; }
 	}
 }
