@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using ObvaRo;
 using ObvaRo.USB;
@@ -74,6 +75,19 @@ namespace ObvaRo.Tests
 			DriverWrapperII.Set_USB_VendorReq_Timeout(5);
 			Assert.Equal(5, DriverWrapperII.Get_USB_VendorReq_Timeout());
 			DriverWrapperII.Set_USB_VendorReq_Timeout(2);
+		}
+
+		[Fact]
+		public void DriverWrapperIICutsALongStringShortAndMayBeDisposedTwice()
+		{
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, "EF362F54-8C06-467d-AE23-BDE7828F3C34,P1,FX1,ObvaRo," + new string('x', 40) + ",1,3.0,1.07");
+			USBStandIn.Load(path);
+			File.Delete(path);
+			DriverWrapperII driver = new DriverWrapperII("RRUSB-0", true);
+			Assert.Equal(new string('x', 31), ((object[])driver.GetStringDescriptors(2))[1]);
+			driver.Dispose();
+			driver.Dispose();
 		}
 
 		[Fact]

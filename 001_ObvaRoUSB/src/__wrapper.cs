@@ -273,8 +273,8 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
                     IntPtr ptr = new IntPtr (theStr);
                     // The first byte, bLength, counts the whole descriptor including its 2-byte
                     // header. The character count is therefore bLength/2 - 1, so bLength 10 gives
-                    // 4 characters.
-                    outStr = Marshal.PtrToStringUni(ptr, ((*(byte *)strDesc) / 2) - 1);
+                    // 4 characters; a bLength past the buffer counts as the buffer's size.
+                    outStr = Marshal.PtrToStringUni(ptr, (Math.Min((*(byte *)strDesc), descSize) / 2) - 1);
                 }
                 else
                 {
@@ -351,6 +351,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         // CloseDriver runs before the GUID memory is freed.
         this.CloseDriver ();
         Module1.free (this.instGuid);
+        this.instGuid = null;
     }
 
     public virtual void CloseDriver()
