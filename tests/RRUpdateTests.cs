@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using ObvaRo.ObvaRo3.USB;
 using ObvaRo.ObvaRoGUI;
 using ObvaRo.RRUpdate;
 using ObvaRo.USB;
@@ -36,6 +37,14 @@ namespace ObvaRo.Tests
 			{
 				allowRescue = true;
 				BuildMenus();
+			}
+		}
+
+		class UpdateForm : RRUpdateForm
+		{
+			public void UpdateObvaRo3(USBDevice rr)
+			{
+				UpdateFirmware(rr, RRType.OBVARO3, "3.04FC", false, true);
 			}
 		}
 
@@ -221,6 +230,29 @@ namespace ObvaRo.Tests
 			Assert.Contains("(3.06FC) is newer than the version to be loaded! Updating will load an older version (3.05FC)", seen[0]);
 			Assert.Contains("Hardware does not support this firmware", seen[1]);
 			Assert.Equal(2, seen.Count);
+			Assert.Equal(new byte[] { 0xFF }, ReadEEPROM("RRUSB-1", 0, 1));
+		}
+
+		[Fact]
+		public void UpdateStopsWhenTheUtilityFirmwareDoesNotStartOrIsNotFoundAgain()
+		{
+			string ezusb = RR + ",P1,EZUSB,ObvaRo,ObvaRo3,1,3.3,3.04FC", fx1 = RR + ",P2,FX1,ObvaRo,ObvaRo3-II,2,3.0,1.07";
+			LoadUnits(ezusb, fx1);
+			List<string> seen = WithForm(() => new UpdateForm(), form =>
+			{
+				// RRUSB-0 drops off while its utility firmware loads and is back before the failure is answered.
+				ObvaRo3USBImpl rr = ObvaRo3USBImpl.GetInstance("RRUSB-0");
+				rr.DownloadProgress += (s, e) => LoadUnits();
+				((UpdateForm)form).UpdateObvaRo3(rr);
+				// RRUSB-1 comes back on another port after its utility firmware loads.
+				Item(form, "ObvaRo", "Update", "[OBVARO3] RRUSB-1").PerformClick();
+				Assert.DoesNotContain("Programmed EEPROM", Output(form));
+			}, Click("Yes"), f => { LoadUnits(ezusb, fx1); Click("OK")(f); },
+				f => { LoadUnits(ezusb, fx1.Replace("P2", "P3")); Click("Yes")(f); }, Click("OK"));
+			Assert.Contains("Download failed: Unable to open USB device: RRUSB-0", seen[1]);
+			Assert.Contains("Unable to find the EEPROM utility device", seen[3]);
+			Assert.Equal(4, seen.Count);
+			Assert.Equal(new byte[] { 0xFF }, ReadEEPROM("RRUSB-0", 0, 1));
 			Assert.Equal(new byte[] { 0xFF }, ReadEEPROM("RRUSB-1", 0, 1));
 		}
 

@@ -433,13 +433,13 @@ namespace ObvaRo.RRUpdate {
 			OutputLine("Going to update firmware on " + rr.DeviceName);
 			EEPROMUtilDevice util = null;
 			// FX1 hardware comes back under a different device name after the utility firmware is
-			// loaded, so it is found again by matching its port name; if no match is found util
-			// stays null.
+			// loaded, so it is found again by matching its port name; if no match is found the
+			// update stops. It stops too when the utility firmware fails to load.
 			if (((DeviceInfo)rr.DeviceInformation).HWType==DeviceInfo.HWTypes.FX1) {
 				// ObvaRo 3 *FX1* firmware...
 				// We have to find the correct util device after programming its firmware...
 				String deviceFile = rr.PortName;
-				DownloadFirmware(rr, new FX1EEPROMUtilFirmware());
+				if (!DownloadFirmware(rr, new FX1EEPROMUtilFirmware())) return;
 				String[] devices = CyUSBWrapper.FindUSBDevices(true);
 				foreach (String device in devices) {
 					if (deviceFile.Equals(new USBDevice(device).PortName)) {
@@ -447,8 +447,13 @@ namespace ObvaRo.RRUpdate {
 						break;
 					}
 				}
+				if (util == null) {
+					MessageBox.Show("Unable to find the EEPROM utility device. " + UNPLUG_MSG, "Error",
+						MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					return;
+				}
 			} else {
-				DownloadFirmware(rr, new EEPROMUtilFirmware());
+				if (!DownloadFirmware(rr, new EEPROMUtilFirmware())) return;
 				util = new EEPROMUtilDevice(rr.DeviceName);
 			}
 
@@ -533,9 +538,10 @@ namespace ObvaRo.RRUpdate {
 
 		/// <summary>
 		/// Loads a RAM-resident helper image onto the device and waits on a modal progress dialog;
-		/// errors are shown and not rethrown, so the caller carries on afterwards.
+		/// errors are shown and not rethrown, and the result tells whether the image was loaded.
 		/// </summary>
-		protected void DownloadFirmware(USBDevice usbDevice, RAMFirmware fWare) {
+		protected bool DownloadFirmware(USBDevice usbDevice, RAMFirmware fWare) {
+			bool success = false;
 			// Make sure we have the utility firmware downloaded:
 			try {
 				// Have to download the EEPROM util firmware first:
@@ -543,6 +549,8 @@ namespace ObvaRo.RRUpdate {
 					= new DownloadDialog("Downloading EEPROM utility firmware.");
 				FirmwareDownload util = new FirmwareDownload(usbDevice);
 				util.Firmware = fWare;
+				// Subscribed before the dialog's handler, so success is set before the dialog can close.
+				util.DownloadComplete += delegate(object sender, EventArgs e) { success = ((DownloadEventArgs)e).Success; };
 				util.WriteProgress 
 					+= new System.EventHandler(downloadUtilDlg.ProgressHandler);
 				util.DownloadComplete 
@@ -556,6 +564,7 @@ namespace ObvaRo.RRUpdate {
 				ExceptionMessageBox emb = new ExceptionMessageBox("Error downloading firmware", ex);
 				emb.ShowDialog();
 			}
+			return success;
 		}
 
 		// -------------------------------------------------------------------------
