@@ -37,12 +37,17 @@ namespace ObvaRo.EEPROMUtil
 				if(firmware != null)
 				{
 					// The handler is attached only for the duration of the call, so progress is
-					// forwarded only while downloading.
+					// forwarded only while downloading; it is detached also when DownloadFirmware
+					// throws.
 					this.usbDevice.DownloadProgress+=new EventHandler(usbDevice_DownloadProgress);
-					this.usbDevice.DownloadFirmware(this.firmware.GetFirmware());
-					// If DownloadFirmware throws, this line is skipped and the handler stays
-					// subscribed.
-					this.usbDevice.DownloadProgress-=new EventHandler(usbDevice_DownloadProgress);
+					try
+					{
+						this.usbDevice.DownloadFirmware(this.firmware.GetFirmware());
+					}
+					finally
+					{
+						this.usbDevice.DownloadProgress-=new EventHandler(usbDevice_DownloadProgress);
+					}
 					success = true;
 				}
 			}
