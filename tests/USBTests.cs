@@ -78,14 +78,16 @@ namespace ObvaRo.Tests
 		}
 
 		[Fact]
-		public void DriverWrapperIICutsALongStringShortAndMayBeDisposedTwice()
+		public void DriverWrappersCutALongStringShortAndDriverWrapperIIMayBeDisposedTwice()
 		{
 			string path = Path.GetTempFileName();
-			File.WriteAllText(path, "EF362F54-8C06-467d-AE23-BDE7828F3C34,P1,FX1,ObvaRo," + new string('x', 40) + ",1,3.0,1.07");
+			string product = new string('x', 40);
+			File.WriteAllLines(path, new[] { "ezusb,P1,EZUSB,ObvaRo," + product + ",1,1.0,", "EF362F54-8C06-467d-AE23-BDE7828F3C34,P2,FX1,ObvaRo," + product + ",2,3.0,1.07" });
 			USBStandIn.Load(path);
 			File.Delete(path);
+			Assert.Equal(product.Substring(0, 31), ((object[])new DriverWrapperI("Ezusb-0").GetStringDescriptors(2))[1]);
 			DriverWrapperII driver = new DriverWrapperII("RRUSB-0", true);
-			Assert.Equal(new string('x', 31), ((object[])driver.GetStringDescriptors(2))[1]);
+			Assert.Equal(product.Substring(0, 31), ((object[])driver.GetStringDescriptors(2))[1]);
 			driver.Dispose();
 			driver.Dispose();
 		}

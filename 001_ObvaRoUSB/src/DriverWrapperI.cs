@@ -67,7 +67,8 @@ namespace ObvaRo.USB
 				return "";
 			}
 			CheckStatus(status);
-			return buffer[0] > 0 ? Marshal.PtrToStringUni(new IntPtr(buffer + 2), buffer[0] / 2 - 1) : "";
+			// A string longer than the buffer's 31 characters comes back cut short.
+			return buffer[0] > 0 ? Marshal.PtrToStringUni(new IntPtr(buffer + 2), Math.Min((int)buffer[0], 64) / 2 - 1) : "";
 		}
 
 		public virtual System.Array GetDeviceDescriptor()
