@@ -121,14 +121,14 @@ namespace ObvaRo.USB
 		/// <summary>
 		/// Opens the N-th unit on the driver of the GUID; null when there is none.
 		/// </summary>
-		public static void* Open(_GUID* driverGuid, int number)
+		public static void* Open(Guid* driverGuid, int number)
 		{
-			return Handle(OnDriver((*(Guid*)driverGuid).ToString()), number);
+			return Handle(OnDriver((*driverGuid).ToString()), number);
 		}
 
-		public static int Count(_GUID* driverGuid)
+		public static int Count(Guid* driverGuid)
 		{
-			return OnDriver((*(Guid*)driverGuid).ToString()).Count;
+			return OnDriver((*driverGuid).ToString()).Count;
 		}
 
 		public static string GetPort(void* handle)

@@ -167,7 +167,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
 
     protected string devName;
     protected int devNumber;
-    protected unsafe _GUID *instGuid;
+    protected unsafe Guid *instGuid;
     protected string port;
 
     protected void CheckUSDBStatusError (uint code)
@@ -328,7 +328,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         this.devNumber = ExtractDevNumber (this.devName);
 
         // 16 bytes is the size of a GUID. This memory is released only in DisposeUnmanaged.
-        this.instGuid = (_GUID *) Module1.malloc((uint)16);
+        this.instGuid = (Guid *) Module1.malloc(16);
         if (this.instGuid == null)
         {
             throw new Exception ("Unable to allocate memory for GUID.");
@@ -339,7 +339,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
 
         // rrDev chooses which of the two driver interface GUIDs is copied into instGuid.
         src = (rrDev ? RRUSBDRV_GUID : CYUSBDRV_GUID).ToByteArray();
-        dest = new IntPtr((void *)this.instGuid);
+        dest = new IntPtr(this.instGuid);
         Marshal.Copy (src, 0, dest, 16);
         // GetPort runs last, after devName, devNumber and instGuid have been set.
         this.port = GetPort();

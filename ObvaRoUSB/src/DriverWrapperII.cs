@@ -9,7 +9,7 @@ namespace ObvaRo.USB
 		internal static unsafe int CountDevices(bool rrDev)
 		{
 			Guid guid = rrDev ? RRUSBDRV_GUID : CYUSBDRV_GUID;
-			return USBStandIn.Count((_GUID*)&guid);
+			return USBStandIn.Count(&guid);
 		}
 
 		protected unsafe uint OnDevice(Func<IntPtr, uint> call)

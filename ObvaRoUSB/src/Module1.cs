@@ -4,18 +4,6 @@ using System.Runtime.InteropServices;
 namespace ObvaRo.USB
 {
 	/// <summary>
-	/// A driver interface GUID as the drivers take it (mscorlib's own _GUID is internal).
-	/// </summary>
-	[StructLayout(LayoutKind.Sequential)]
-	public unsafe struct _GUID
-	{
-		public uint Data1;
-		public ushort Data2;
-		public ushort Data3;
-		public fixed byte Data4[8];
-	}
-
-	/// <summary>
 	/// A USB string descriptor: its length, its type (3) and the UTF-16 text that starts at bString.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
