@@ -90,7 +90,7 @@ public partial class DriverWrapperI : DriverWrapper, IDisposable
     {
         // The handle is closed at once, so only the attempt to open the device matters here.
         void *devHndl = bOpenDriver(devName);
-        Module1.CloseHandle(devHndl);
+        NativeMethods.CloseHandle(devHndl);
     }
 
     public virtual String GetDeviceName()
@@ -248,7 +248,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         // A 64-byte buffer holds the 2-byte header plus at most 31 UTF-16 characters, so longer
         // strings come back cut short.
         descSize = 64;
-        buffer = (byte *)Module1.@new((uint)descSize);
+        buffer = (byte *)NativeMethods.@new((uint)descSize);
 
         try
         {
@@ -284,7 +284,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         }
         finally
         {
-            Module1.delete (buffer);
+            NativeMethods.delete (buffer);
         }
 
         return outStr;
@@ -328,7 +328,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         this.devNumber = ExtractDevNumber (this.devName);
 
         // 16 bytes is the size of a GUID. This memory is released only in DisposeUnmanaged.
-        this.instGuid = (Guid *) Module1.malloc(16);
+        this.instGuid = (Guid *) NativeMethods.malloc(16);
         if (this.instGuid == null)
         {
             throw new Exception ("Unable to allocate memory for GUID.");
@@ -350,7 +350,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
     {
         // CloseDriver runs before the GUID memory is freed.
         this.CloseDriver ();
-        Module1.free (this.instGuid);
+        NativeMethods.free (this.instGuid);
         this.instGuid = null;
     }
 
@@ -414,7 +414,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         header = 0x06;
         endian = 0x0;
         descSize = 18;
-        buffer = (byte *)Module1.@new((uint)descSize);
+        buffer = (byte *)NativeMethods.@new((uint)descSize);
 
         try
         {
@@ -427,7 +427,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         }
         finally
         {
-            Module1.delete (buffer);
+            NativeMethods.delete (buffer);
         }
 
         return outArray;
@@ -439,7 +439,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         uint idx;
         uint result;
 
-        buff = (byte *)Module1.@new (dataSize);
+        buff = (byte *)NativeMethods.@new (dataSize);
 
         try
         {
@@ -457,7 +457,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         }
         finally
         {
-            Module1.delete (buff);
+            NativeMethods.delete (buff);
         }
     }
 
@@ -467,7 +467,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         System.Array outData = null;
         uint result;
 
-        data = (byte *)Module1.@new(dataSize);
+        data = (byte *)NativeMethods.@new(dataSize);
 
         try
         {
@@ -479,7 +479,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         }
         finally
         {
-            Module1.delete (data);
+            NativeMethods.delete (data);
         }
 
         return outData;

@@ -26,7 +26,7 @@ namespace ObvaRo.USB
 			}
 			finally
 			{
-				Module1.CloseHandle(devHndl);
+				NativeMethods.CloseHandle(devHndl);
 			}
 		}
 
@@ -45,7 +45,7 @@ namespace ObvaRo.USB
 
 		protected unsafe System.Array ControlIn(byte requestType, byte request, ushort value, ushort index, uint length)
 		{
-			byte* buffer = (byte*)Module1.@new(length);
+			byte* buffer = (byte*)NativeMethods.@new(length);
 			try
 			{
 				CheckStatus(ControlTransfer(requestType, request, value, index, buffer, length));
@@ -53,7 +53,7 @@ namespace ObvaRo.USB
 			}
 			finally
 			{
-				Module1.delete(buffer);
+				NativeMethods.delete(buffer);
 			}
 		}
 

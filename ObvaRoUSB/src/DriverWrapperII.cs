@@ -25,7 +25,7 @@ namespace ObvaRo.USB
 			}
 			finally
 			{
-				Module1.CloseHandle(devHndl);
+				NativeMethods.CloseHandle(devHndl);
 			}
 		}
 
@@ -45,7 +45,7 @@ namespace ObvaRo.USB
 		public virtual unsafe System.Array GetConfigDescriptor()
 		{
 			ushort descSize = 255;
-			byte* buffer = (byte*)Module1.@new(descSize);
+			byte* buffer = (byte*)NativeMethods.@new(descSize);
 			try
 			{
 				// wTotalLength, at offset 2, is the length of the whole configuration.
@@ -54,7 +54,7 @@ namespace ObvaRo.USB
 			}
 			finally
 			{
-				Module1.delete(buffer);
+				NativeMethods.delete(buffer);
 			}
 		}
 

@@ -17,7 +17,7 @@ namespace ObvaRo.USB
 	/// <summary>
 	/// Unmanaged memory and handles for the driver wrappers.
 	/// </summary>
-	public static unsafe class Module1
+	public static unsafe class NativeMethods
 	{
 		public static void* @new(uint size)
 		{
