@@ -235,7 +235,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         byte header;
         ushort endian;
         byte *buffer;
-        __usb_String_Descriptor *strDesc;
+        USBStringDescriptor *strDesc;
         char *theStr;
         int descSize;
         uint result;
@@ -264,7 +264,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
             {
                 this.CheckUSDBStatusError (result);
 
-                strDesc = (__usb_String_Descriptor *)buffer;
+                strDesc = (USBStringDescriptor *)buffer;
                 // A zero bLength also yields an empty string, which avoids a negative character
                 // count.
                 if ((*(byte *)strDesc) > 0)

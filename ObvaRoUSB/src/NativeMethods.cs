@@ -7,7 +7,7 @@ namespace ObvaRo.USB
 	/// A USB string descriptor: its length, its type (3) and the UTF-16 text that starts at bString.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
-	public struct __usb_String_Descriptor
+	public struct USBStringDescriptor
 	{
 		public byte bLength;
 		public byte bDescriptorType;
