@@ -170,7 +170,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
     protected unsafe Guid *instGuid;
     protected string port;
 
-    protected void CheckUSDBStatusError (uint code)
+    protected void CheckUSBDStatusError (uint code)
     {
         // Driver status codes with both top bits set are errors, so success and warning codes pass
         // without an exception. Only the stall and cancel codes get a specific message.
@@ -232,19 +232,19 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
     {
         String outStr = null;
 
-        byte header;
-        ushort endian;
+        byte request;
+        ushort value;
         byte *buffer;
         USBStringDescriptor *strDesc;
         char *theStr;
         int descSize;
         uint result;
 
-        header = 0x06;
+        request = 0x06;
         // Sets wValue to the descriptor type in the high byte (0x03, string) and the index in the
-        // low byte, so string 2 gives 0x0302. The header value 0x06 is the standard GET_DESCRIPTOR
+        // low byte, so string 2 gives 0x0302. The request 0x06 is the standard GET_DESCRIPTOR
         // request.
-        endian = (ushort)(stringNo + 0x0300);
+        value = (ushort)(stringNo + 0x0300);
         // A 64-byte buffer holds the 2-byte header plus at most 31 UTF-16 characters, so longer
         // strings come back cut short.
         descSize = 64;
@@ -252,7 +252,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
 
         try
         {
-            result = this.EP0_Transfer(RequestType.Standard, RequestDirn.In, header, endian, 0, (byte *)buffer, (ushort)descSize);
+            result = this.EP0_Transfer(RequestType.Standard, RequestDirn.In, request, value, 0, (byte *)buffer, (ushort)descSize);
             // A stall on a string request is taken to mean the index has no string, so the result
             // is an empty string rather than an exception.
             if (result == 0xC0000004)
@@ -262,7 +262,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
             }
             else
             {
-                this.CheckUSDBStatusError (result);
+                this.CheckUSBDStatusError (result);
 
                 strDesc = (USBStringDescriptor *)buffer;
                 // A zero bLength also yields an empty string, which avoids a negative character
@@ -405,14 +405,14 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
     {
         System.Array outArray = null;
 
-        byte header;
-        byte endian;
+        byte request;
+        byte descIndex;
         byte *buffer;
         uint result;
         ushort descSize;
 
-        header = 0x06;
-        endian = 0x0;
+        request = 0x06;
+        descIndex = 0x0;
         descSize = 18;
         buffer = (byte *)NativeMethods.@new((uint)descSize);
 
@@ -420,8 +420,8 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         {
             // 0x0100 selects descriptor type 1 (device) at index 0. 18 bytes is the full standard
             // device descriptor.
-            result = this.EP0_Transfer (RequestType.Standard, RequestDirn.In, header, (ushort)(0x0100 + endian), 0, buffer, descSize);
-            this.CheckUSDBStatusError (result);
+            result = this.EP0_Transfer (RequestType.Standard, RequestDirn.In, request, (ushort)(0x0100 + descIndex), 0, buffer, descSize);
+            this.CheckUSBDStatusError (result);
 
             outArray = UnmanagedToManagedByte (buffer, (uint)descSize);
         }
@@ -453,7 +453,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
             // as wValue. The length field is 16 bits, so dataSize is cast to ushort before the
             // call.
             result = this.EP0_Transfer (RequestType.Vendor, RequestDirn.Out, 0xa0, offset, 0, buff, (ushort)dataSize);
-            this.CheckUSDBStatusError (result);
+            this.CheckUSBDStatusError (result);
         }
         finally
         {
@@ -474,7 +474,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
             // The native buffer is exactly dataSize bytes, and all of it is copied back whatever
             // the device actually returned.
             result = this.EP0_Transfer (RequestType.Vendor, RequestDirn.In, request, value, index, (byte *)data, (ushort)dataSize);
-            this.CheckUSDBStatusError (result);
+            this.CheckUSBDStatusError (result);
             outData = UnmanagedToManagedByte (data, dataSize);
         }
         finally
@@ -490,7 +490,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         uint result;
 
         result = this.EP0_Transfer (RequestType.Vendor, RequestDirn.Out, request, value, 0, data, (ushort)dataSize);
-        this.CheckUSDBStatusError (result);
+        this.CheckUSBDStatusError (result);
     }
 
     // IDisposable-related unmanaged resource-disposing code

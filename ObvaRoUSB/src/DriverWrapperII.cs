@@ -49,7 +49,7 @@ namespace ObvaRo.USB
 			try
 			{
 				// wTotalLength, at offset 2, is the length of the whole configuration.
-				this.CheckUSDBStatusError(this.EP0_Transfer(RequestType.Standard, RequestDirn.In, 0x06, 0x0200, 0, buffer, descSize));
+				this.CheckUSBDStatusError(this.EP0_Transfer(RequestType.Standard, RequestDirn.In, 0x06, 0x0200, 0, buffer, descSize));
 				return UnmanagedToManagedByte(buffer, *(ushort*)(buffer + 2));
 			}
 			finally
@@ -70,7 +70,7 @@ namespace ObvaRo.USB
 			byte* buffer = stackalloc byte[64];
 			uint* length = stackalloc uint[1];
 			*length = 64;
-			this.CheckUSDBStatusError(OnDevice(h => USBStandIn.BulkTransfer((void*)h, endPoint, buffer, length)));
+			this.CheckUSBDStatusError(OnDevice(h => USBStandIn.BulkTransfer((void*)h, endPoint, buffer, length)));
 			return UnmanagedToManagedByte(buffer, *length);
 		}
 
@@ -81,20 +81,20 @@ namespace ObvaRo.USB
 			{
 				byte* bytes = buffer;
 				uint* size = &dataSize;
-				this.CheckUSDBStatusError(OnDevice(h => USBStandIn.BulkTransfer((void*)h, endPoint, bytes, size)));
+				this.CheckUSBDStatusError(OnDevice(h => USBStandIn.BulkTransfer((void*)h, endPoint, bytes, size)));
 			}
 		}
 
 		public virtual unsafe void ResetPipe(int pipeNo)
 		{
 			byte endPoint = LookupEndPoint(pipeNo);
-			this.CheckUSDBStatusError(OnDevice(h => USBStandIn.ResetPipe((void*)h, endPoint)));
+			this.CheckUSBDStatusError(OnDevice(h => USBStandIn.ResetPipe((void*)h, endPoint)));
 		}
 
 		public virtual unsafe void AbortPipe(int pipeNo)
 		{
 			byte endPoint = LookupEndPoint(pipeNo);
-			this.CheckUSDBStatusError(OnDevice(h => USBStandIn.AbortPipe((void*)h, endPoint)));
+			this.CheckUSBDStatusError(OnDevice(h => USBStandIn.AbortPipe((void*)h, endPoint)));
 		}
 	}
 }
