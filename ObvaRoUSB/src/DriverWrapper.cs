@@ -40,15 +40,11 @@ public partial class DriverWrapperI : DriverWrapper, IDisposable
 
     protected static String BuildMessage(String p1, String p2)
     {
-        System.Text.StringBuilder msg = null;
-
-        msg = new System.Text.StringBuilder();
+        System.Text.StringBuilder msg = new System.Text.StringBuilder();
         msg.Append(p1);
         msg.Append(p2);
 
-        String outStr = msg.ToString ();
-
-        return outStr;
+        return msg.ToString ();
     }
 
     /// <summary>
@@ -58,7 +54,6 @@ public partial class DriverWrapperI : DriverWrapper, IDisposable
     protected static unsafe System.Array UnmanagedToManagedByte (byte *data, uint len)
     {
         uint idx;
-        System.Array outData;
         byte[] managedData;
 
         managedData = new Byte[len];
@@ -67,9 +62,8 @@ public partial class DriverWrapperI : DriverWrapper, IDisposable
         {
             managedData[idx] = *(data + idx);
         }
-        outData = managedData;
 
-        return outData;
+        return managedData;
     }
 
     public DriverWrapperI (String initDevName)
@@ -95,9 +89,7 @@ public partial class DriverWrapperI : DriverWrapper, IDisposable
 
     public virtual String GetDeviceName()
     {
-        String devName = this.devName;
-
-        return devName;
+        return this.devName;
     }
 
     public virtual System.Array GetStringDescriptors(byte noDesc)
@@ -114,9 +106,7 @@ public partial class DriverWrapperI : DriverWrapper, IDisposable
             outStrs.Add(this.GetStringDescriptor((byte)i));
         }
 
-        System.Array outArray = outStrs.ToArray();
-
-        return outArray;
+        return outStrs.ToArray();
     }
 
     // IDispose-related
@@ -191,7 +181,6 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
     protected static unsafe System.Array UnmanagedToManagedByte (byte *data, uint len)
     {
         uint idx;
-        System.Array outData;
         byte[] managedData;
 
         managedData = new Byte[len];
@@ -200,16 +189,14 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         {
             managedData[idx] = *(data + idx);
         }
-        outData = managedData;
 
-        return outData;
+        return managedData;
     }
 
     protected static int ExtractDevNumber (string devName)
     {
         int devNo;
         int hpos;
-        string tempStr = null;
 
         // The number after the last hyphen is used, so "dev-3" gives 3. A name without a hyphen
         // gives -1, and a non-numeric suffix makes Int32.Parse throw.
@@ -220,9 +207,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         }
         else
         {
-            tempStr = devName.Remove (0, hpos + 1);
-            int outNo = System.Int32.Parse(tempStr);
-            devNo = outNo;
+            devNo = System.Int32.Parse(devName.Remove (0, hpos + 1));
         }
 
         return (devNo);
@@ -365,23 +350,17 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
 
     public  static  int Get_USB_VendorReq_Timeout ()
     {
-        int outVal = DriverWrapperII.USB_VendorReq_Timeout;
-
-        return outVal;
+        return DriverWrapperII.USB_VendorReq_Timeout;
     }
 
     public virtual String GetDeviceName()
     {
-        String devName = this.devName;
-
-        return devName;
+        return this.devName;
     }
 
     public virtual String GetPortName()
     {
-        String outPort = this.port;
-
-        return outPort;
+        return this.port;
     }
 
     public virtual System.Array GetStringDescriptors(byte noDesc)
@@ -396,9 +375,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
             outStrs.Add(this.GetStringDescriptor((byte)i));
         }
 
-        System.Array outArray = outStrs.ToArray();
-
-        return outArray;
+        return outStrs.ToArray();
     }
 
     public virtual  unsafe System.Array GetDeviceDescriptor()
@@ -513,14 +490,8 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
 
     static DriverWrapperII ()
     {
-        System.Guid rr;
-        System.Guid cy;
-
-        rr = new System.Guid ("EF362F54-8C06-467d-AE23-BDE7828F3C34");
-        cy = new System.Guid("AE18AA60-7F6A-11d4-97DD-00010229B959");
-
-        RRUSBDRV_GUID = rr;
-        CYUSBDRV_GUID = cy;
+        RRUSBDRV_GUID = new System.Guid ("EF362F54-8C06-467d-AE23-BDE7828F3C34");
+        CYUSBDRV_GUID = new System.Guid("AE18AA60-7F6A-11d4-97DD-00010229B959");
 
         // This static default applies to every instance until Set_USB_VendorReq_Timeout changes
         // it.
