@@ -110,7 +110,7 @@ public partial class DriverWrapperI : DriverWrapper, IDisposable
     }
 
     // IDispose-related
-    protected virtual void Dispose ([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose (bool disposing)
     {
 		if (disposing)
 		{ 
@@ -237,7 +237,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
 
         try
         {
-            result = this.EP0_Transfer(RequestType.Standard, RequestDirn.In, request, value, 0, (byte *)buffer, (ushort)descSize);
+            result = this.EP0_Transfer(RequestType.Standard, RequestDirn.In, request, value, 0, buffer, (ushort)descSize);
             // A stall on a string request is taken to mean the index has no string, so the result
             // is an empty string rather than an exception.
             if (result == 0xC0000004)
@@ -252,14 +252,13 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
                 strDesc = (USBStringDescriptor *)buffer;
                 // A zero bLength also yields an empty string, which avoids a negative character
                 // count.
-                if ((*(byte *)strDesc) > 0)
+                if (strDesc->bLength > 0)
                 {
-                    theStr = (char *)&(strDesc->bString);
-                    IntPtr ptr = new IntPtr (theStr);
+                    theStr = &(strDesc->bString);
                     // The first byte, bLength, counts the whole descriptor including its 2-byte
                     // header. The character count is therefore bLength/2 - 1, so bLength 10 gives
                     // 4 characters; a bLength past the buffer counts as the buffer's size.
-                    outStr = Marshal.PtrToStringUni(ptr, (Math.Min((*(byte *)strDesc), descSize) / 2) - 1);
+                    outStr = Marshal.PtrToStringUni(new IntPtr (theStr), (Math.Min(strDesc->bLength, descSize) / 2) - 1);
                 }
                 else
                 {
@@ -307,7 +306,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         return endPoint;
     }
 
-    public unsafe DriverWrapperII (String initDevName, [MarshalAs(UnmanagedType.U1)] bool rrDev)
+    public unsafe DriverWrapperII (String initDevName, bool rrDev)
     {
         this.devName = initDevName;
         this.devNumber = ExtractDevNumber (this.devName);
@@ -391,7 +390,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         request = 0x06;
         descIndex = 0x0;
         descSize = 18;
-        buffer = (byte *)NativeMethods.@new((uint)descSize);
+        buffer = (byte *)NativeMethods.@new(descSize);
 
         try
         {
@@ -400,7 +399,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
             result = this.EP0_Transfer (RequestType.Standard, RequestDirn.In, request, (ushort)(0x0100 + descIndex), 0, buffer, descSize);
             this.CheckUSBDStatusError (result);
 
-            outArray = UnmanagedToManagedByte (buffer, (uint)descSize);
+            outArray = UnmanagedToManagedByte (buffer, descSize);
         }
         finally
         {
@@ -424,7 +423,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
             // still frees buff in that case.
             for (idx = 0; idx < dataSize; idx++)
             {
-                *(byte *)(buff + idx) = data[idx];
+                *(buff + idx) = data[idx];
             }
             // Vendor request 0xA0 writes the bytes at the address given by offset, which is sent
             // as wValue. The length field is 16 bits, so dataSize is cast to ushort before the
@@ -450,7 +449,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
         {
             // The native buffer is exactly dataSize bytes, and all of it is copied back whatever
             // the device actually returned.
-            result = this.EP0_Transfer (RequestType.Vendor, RequestDirn.In, request, value, index, (byte *)data, (ushort)dataSize);
+            result = this.EP0_Transfer (RequestType.Vendor, RequestDirn.In, request, value, index, data, (ushort)dataSize);
             this.CheckUSBDStatusError (result);
             outData = UnmanagedToManagedByte (data, dataSize);
         }
@@ -471,7 +470,7 @@ public partial class DriverWrapperII : DriverWrapper, IDisposable
     }
 
     // IDisposable-related unmanaged resource-disposing code
-    protected virtual void Dispose ([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose (bool disposing)
     {
 		// Unmanaged memory is released only when disposing is true. No finalizer is declared here,
 		// so an instance that is never disposed keeps its GUID allocation.
