@@ -353,7 +353,7 @@ namespace ObvaRo.RRUpdate {
 				}
 			} else if (rrType == RRType.IRNETBOX) {
 				ObvaRo4RawUSB rr4 = (ObvaRo4RawUSB) rr;
-				if (((DeviceInfo)rr4.DeviceInformation).HWType==DeviceInfo.HWTypes.EZUSB) {
+				if (rr4.DeviceInformation.HWType==DeviceInfo.HWTypes.EZUSB) {
 					if (rr4DoIP) fw = rr4FWIP;
 					else fw = rr4FWUSB;
 				} else {
@@ -435,7 +435,7 @@ namespace ObvaRo.RRUpdate {
 			// FX1 hardware comes back under a different device name after the utility firmware is
 			// loaded, so it is found again by matching its port name; if no match is found the
 			// update stops. It stops too when the utility firmware fails to load.
-			if (((DeviceInfo)rr.DeviceInformation).HWType==DeviceInfo.HWTypes.FX1) {
+			if (rr.DeviceInformation.HWType==DeviceInfo.HWTypes.FX1) {
 				// ObvaRo 3 *FX1* firmware...
 				// We have to find the correct util device after programming its firmware...
 				String deviceFile = rr.PortName;
